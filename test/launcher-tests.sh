@@ -73,7 +73,7 @@ tray_open_and_double_click_open_ui() {
     sleep 2
     xdotool mousemove 12 12 click --repeat 2 --delay 80 1
     sleep 2
-    expect [ "$(cat "$root/browsed" | paste -sd' ')" = 'http://127.0.0.1:8000 http://127.0.0.1:8000 http://127.0.0.1:8000' ]
+    expect [ "$(paste -sd' ' "$root/browsed")" = 'http://127.0.0.1:8000 http://127.0.0.1:8000 http://127.0.0.1:8000' ]
 }
 
 tray_stop_stops_collector_and_launcher() {
