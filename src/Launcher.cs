@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace NetSphere.Free
@@ -179,10 +180,12 @@ namespace NetSphere.Free
 
             using (Process process = Process.Start(startInfo))
             {
-                // Stdout is read to its end before stderr, and both before WaitForExit, so the
-                // child process has exited by the time ExitCode is read.
+                // Stderr is read in the background while stdout is read, so a full pipe blocks
+                // neither; both end before WaitForExit, so the child process has exited by the time
+                // ExitCode is read.
+                Task<string> errorTask = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
+                string error = errorTask.Result;
                 process.WaitForExit();
 
                 if (!string.IsNullOrWhiteSpace(output))

@@ -35,7 +35,7 @@ launch() {
 }
 # menu N clicks the Nth item of the tray icon's context menu.
 menu() { xdotool mousemove 12 12 click 3 sleep 1 mousemove 60 $((3 + 22 * $1)) click 1; }
-exit_code() { wait_for eval '! kill -0 $launcher 2>/dev/null'; wait $launcher; }
+exit_code() { wait_for eval '! kill -0 $launcher 2>/dev/null' || return 124; wait $launcher; }
 clean_up() {
     kill $launcher 2>/dev/null
     [ -f "$run/collector.pid" ] && kill "$(cat "$run/collector.pid")" 2>/dev/null
@@ -113,6 +113,14 @@ failed_launch_reports_in_message_box_and_stderr_log() {
     expect [ $? = 1 ]
     expect grep -q 'start-preview-collector.ps1 failed with exit code 1' "$run/launcher.stderr.log"
     kill $listener
+    clean_up
+    new_root
+    echo '[Console]::Error.Write("x" * 100000); exit 1' > "$root/preview-installer/install-preview-collector.ps1"
+    launch
+    xdotool key --window "$(message_box)" Return 2>/dev/null
+    exit_code
+    expect [ $? = 1 ]
+    expect grep -q 'install-preview-collector.ps1 failed with exit code 1' "$run/launcher.stderr.log"
 }
 
 scripts_error_paths() {
