@@ -36,6 +36,14 @@ launch() {
 # menu N clicks the Nth item of the tray icon's context menu.
 menu() { xdotool mousemove 12 12 click 3 sleep 1 mousemove 60 $((3 + 22 * $1)) click 1; }
 exit_code() { wait_for eval '! kill -0 $launcher 2>/dev/null' || return 124; wait $launcher; }
+# Launches, presses OK on the message box and expects exit code 1 and $1 in the stderr log.
+launch_fails_with() {
+    launch
+    xdotool key --window "$(message_box)" Return 2>/dev/null
+    exit_code
+    expect [ $? = 1 ]
+    expect grep -q "$1" "$run/launcher.stderr.log"
+}
 clean_up() {
     kill $launcher 2>/dev/null
     [ -f "$run/collector.pid" ] && kill "$(cat "$run/collector.pid")" 2>/dev/null
@@ -99,28 +107,16 @@ tray_exit_leaves_collector_for_next_launch() {
 
 failed_launch_reports_in_message_box_and_stderr_log() {
     rm "$root/preview-installer/start-preview-collector.ps1"
-    launch
-    xdotool key --window "$(message_box)" Return 2>/dev/null
-    exit_code
-    expect [ $? = 1 ]
-    expect grep -q "$root/preview-installer/start-preview-collector.ps1" "$run/launcher.stderr.log"
+    launch_fails_with "$root/preview-installer/start-preview-collector.ps1"
     clean_up
     new_root
     python3 -m http.server --bind 127.0.0.1 8000 >/dev/null 2>&1 & listener=$!
-    launch
-    xdotool key --window "$(message_box)" Return 2>/dev/null
-    exit_code
-    expect [ $? = 1 ]
-    expect grep -q 'start-preview-collector.ps1 failed with exit code 1' "$run/launcher.stderr.log"
+    launch_fails_with 'start-preview-collector.ps1 failed with exit code 1'
     kill $listener
     clean_up
     new_root
     echo '[Console]::Error.Write("x" * 100000); exit 1' > "$root/preview-installer/install-preview-collector.ps1"
-    launch
-    xdotool key --window "$(message_box)" Return 2>/dev/null
-    exit_code
-    expect [ $? = 1 ]
-    expect grep -q 'install-preview-collector.ps1 failed with exit code 1' "$run/launcher.stderr.log"
+    launch_fails_with 'install-preview-collector.ps1 failed with exit code 1'
 }
 
 scripts_error_paths() {
